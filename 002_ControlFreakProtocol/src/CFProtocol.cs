@@ -54,9 +54,9 @@ public enum SecureChannelFailure
     MalformedFrame
 }
 
-public sealed class SecureChannelException : Exception
+public sealed class SecureChannelException(SecureChannelFailure failure) : Exception(null, null)
 {
-    public SecureChannelFailure Failure { get; }
+    public SecureChannelFailure Failure { get; } = failure;
 }
 
 public sealed class SecureChannel : IDisposable

@@ -31,7 +31,7 @@ public sealed class WireError
     public JsonObject? P { get; set; }
 }
 
-public sealed class WireException : Exception
+public sealed class WireException(WireError error) : Exception(null, null)
 {
-    public WireError Error { get; }
+    public WireError Error { get; } = error;
 }
