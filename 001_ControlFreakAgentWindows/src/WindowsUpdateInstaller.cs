@@ -70,6 +70,7 @@ public sealed class WindowsUpdateInstaller : IUpdateInstaller
             progress.Report((double)total / offer.Size);
             }
 
+        if (total != offer.Size) throw new UpdateFailedException("the download did not match the published update");
         return target;
         }
 
