@@ -56,7 +56,7 @@ public sealed class WmiBrightnessControls : IBrightnessControls
             }
         catch (Exception)
             {
-            throw new WireException(new WireError("internal", "The display did not accept the brightness"));
+            throw new WireException(new WireError(ErrorCode.Internal, "The display did not accept the brightness"));
             }
         });
 
@@ -73,5 +73,5 @@ public sealed class WmiBrightnessControls : IBrightnessControls
         }
 
     private static WireException NoPanel() => new(
-        new WireError("target_not_found", "No display with adjustable brightness"));
+        new WireError(ErrorCode.TargetNotFound, "No display with adjustable brightness"));
     }
